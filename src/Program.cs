@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace GalveVan
+{
+    internal static class Program
+    {
+        private const string belmeno_ResPrefix = "GalveVan.Res.";
+        private const string belmeno_EnvKey = "BELMENO_EASYIMG_NATIVE_DIR";
+
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            // Registered before the self-test or the form can load any Magick.NET type, so the
+            // resolve handler is already in place when those assemblies are first needed.
+            belmeno_Bootstrap();
+            if (args != null && args.Length > 0 && args[0] == "--selftest")
+            {
+                BelmenoSelfTest.belmeno_Run(args);
+                return;
+            }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+
+        private static void belmeno_Bootstrap()
+        {
+            // Serves only the two Magick.NET assemblies, from embedded resources named
+            // "GalveVan.Res.<name>.dll". Any other name, or a missing resource, returns null and
+            // normal resolution continues.
+            AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs args)
+            {
+                string belmeno_name = new AssemblyName(args.Name).Name;
+                if (belmeno_name != "Magick.NET-Q8-AnyCPU" && belmeno_name != "Magick.NET.Core")
+                {
+                    return null;
+                }
+                string belmeno_key = belmeno_ResPrefix + belmeno_name + ".dll";
+                using (Stream belmeno_stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(belmeno_key))
+                {
+                    if (belmeno_stream == null)
+                    {
+                        return null;
+                    }
+                    byte[] belmeno_buf = new byte[belmeno_stream.Length];
+                    belmeno_stream.Read(belmeno_buf, 0, belmeno_buf.Length);
+                    return Assembly.Load(belmeno_buf);
+                }
+            };
+            string belmeno_dir = Path.Combine(Path.GetTempPath(), "galvevan_" + belmeno_Version());
+            Directory.CreateDirectory(belmeno_dir);
+            Environment.SetEnvironmentVariable(belmeno_EnvKey, belmeno_dir);
+        }
+
+        private static string belmeno_Version()
+        {
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
+        }
+    }
+}
