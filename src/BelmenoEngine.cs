@@ -36,8 +36,8 @@ namespace GalveVan
             {
                 MagickImageInfo belmeno_info = new MagickImageInfo(path);
                 if (belmeno_info == null || belmeno_info.Width <= 0 || belmeno_info.Height <= 0) return false;
-                width = belmeno_info.Width;
-                height = belmeno_info.Height;
+                width = (int)belmeno_info.Width;
+                height = (int)belmeno_info.Height;
                 return true;
             }
             catch
@@ -74,11 +74,11 @@ namespace GalveVan
                         // The ICC profile is captured here and reapplied after resizing. Read or
                         // write failures are ignored, so a profile problem never fails the item.
                         try { belmeno_icc = belmeno_first.GetProfile("ICC"); } catch { belmeno_icc = null; }
-                        Size belmeno_target = BelmenoPolicy.belmeno_CalcSize(belmeno_first.Width, belmeno_first.Height, belmeno_level.MaxEdge);
+                        Size belmeno_target = BelmenoPolicy.belmeno_CalcSize((int)belmeno_first.Width, (int)belmeno_first.Height, belmeno_level.MaxEdge);
                         if (belmeno_target.Width != belmeno_first.Width || belmeno_target.Height != belmeno_first.Height)
                         {
                             // Greater = true limits the geometry to shrinking, matching CalcSize.
-                            belmeno_first.Resize(new MagickGeometry(belmeno_target.Width, belmeno_target.Height) { IgnoreAspectRatio = false, Greater = true });
+                            belmeno_first.Resize(new MagickGeometry((uint)belmeno_target.Width, (uint)belmeno_target.Height) { IgnoreAspectRatio = false, Greater = true });
                         }
                         if (belmeno_icc != null)
                         {
@@ -95,11 +95,11 @@ namespace GalveVan
                                                                               settings.BackgroundColor.B);
                                 belmeno_first.Alpha(AlphaOption.Remove);
                             }
-                            belmeno_first.Quality = belmeno_level.Quality;
+                            belmeno_first.Quality = (uint)belmeno_level.Quality;
                         }
                         else if (item.OutFormat == BelmenoOutFormat.Webp)
                         {
-                            belmeno_first.Quality = belmeno_level.Quality;
+                            belmeno_first.Quality = (uint)belmeno_level.Quality;
                         }
                         else
                         {
