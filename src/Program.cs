@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace GalveVan
@@ -9,6 +10,9 @@ namespace GalveVan
     {
         private const string belmeno_ResPrefix = "GalveVan.Res.";
         private const string belmeno_EnvKey = "BELMENO_EASYIMG_NATIVE_DIR";
+
+        [DllImport("libdl.so.2", EntryPoint = "dlopen")]
+        private static extern IntPtr belmeno_DlOpen(string path, int mode);
 
         [STAThread]
         private static void Main(string[] args)
@@ -50,6 +54,15 @@ namespace GalveVan
                     return Assembly.Load(belmeno_buf);
                 }
             };
+            // Under Mono, libgdiplus and Magick.Native both carry glib, cairo and fontconfig. The
+            // native library is opened first with RTLD_LAZY | RTLD_DEEPBIND, so it binds to its own
+            // copies and the window's later load cannot clash with it.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                string belmeno_native = RuntimeInformation.ProcessArchitecture == Architecture.Arm64
+                    ? "libMagick.Native-Q8-arm64.dll.so" : "libMagick.Native-Q8-x64.dll.so";
+                belmeno_DlOpen(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, belmeno_native), 1 | 8);
+            }
             string belmeno_dir = Path.Combine(Path.GetTempPath(), "galvevan_" + belmeno_Version());
             Directory.CreateDirectory(belmeno_dir);
             Environment.SetEnvironmentVariable(belmeno_EnvKey, belmeno_dir);
