@@ -294,6 +294,39 @@ namespace GalveVan
         }
 
         /// <summary>
+        /// The level slider of a list row and of the batch bar: a 110 px track centred in rect, filled
+        /// up to the knob for level 1..10.
+        /// </summary>
+        public static void DrawLevelSlider(Graphics g, Rectangle rect, int level)
+        {
+            const int trackW = 110;
+            int trackX = rect.X + (rect.Width - trackW) / 2;
+            int trackY = rect.Y + rect.Height / 2 - 3;
+            var track = new Rectangle(trackX, trackY, trackW, 6);
+            using (var trackBrush = new SolidBrush(BelmenoUI.TrackGray))
+            using (GraphicsPath p = BelmenoUI.RoundedRect(track, 3))
+            {
+                g.FillPath(trackBrush, p);
+            }
+            // Level 1 draws an empty track and level 10 a full one, and each step adds about
+            // 12 px of the 110 px track.
+            float fill = (level - 1) / 9f;
+            int fillW = (int)Math.Round(trackW * fill);
+            if (fillW > 0)
+            {
+                var fillRect = new Rectangle(trackX, trackY, fillW, 6);
+                using (var accBrush = new SolidBrush(BelmenoUI.Accent))
+                using (GraphicsPath p = BelmenoUI.RoundedRect(fillRect, 3))
+                {
+                    g.FillPath(accBrush, p);
+                }
+            }
+            var knob = new Rectangle(trackX + fillW - 8, rect.Y + rect.Height / 2 - 8, 16, 16);
+            g.FillEllipse(Brushes.White, knob);
+            using (var accPen = new Pen(BelmenoUI.Accent, 3f)) g.DrawEllipse(accPen, knob);
+        }
+
+        /// <summary>
         /// Two triangles share the vertical center line, with their tips at the left and right
         /// edges of r.
         /// </summary>

@@ -1450,31 +1450,7 @@ namespace GalveVan
 
             private void belmeno_PaintRowSlider(Graphics g, BelmenoImageItem item, Rectangle rect)
             {
-                const int trackW = 110;
-                int trackX = rect.X + (rect.Width - trackW) / 2;
-                int trackY = rect.Y + rect.Height / 2 - 3;
-                var track = new Rectangle(trackX, trackY, trackW, 6);
-                using (var trackBrush = new SolidBrush(BelmenoUI.TrackGray))
-                using (GraphicsPath p = BelmenoUI.RoundedRect(track, 3))
-                {
-                    g.FillPath(trackBrush, p);
-                }
-                // Level 1 draws an empty track and level 10 a full one, and each step adds about
-                // 12 px of the 110 px track.
-                float fill = (item.LevelIndex - 1) / 9f;
-                int fillW = (int)Math.Round(trackW * fill);
-                if (fillW > 0)
-                {
-                    var fillRect = new Rectangle(trackX, trackY, fillW, 6);
-                    using (var accBrush = new SolidBrush(BelmenoUI.Accent))
-                    using (GraphicsPath p = BelmenoUI.RoundedRect(fillRect, 3))
-                    {
-                        g.FillPath(accBrush, p);
-                    }
-                }
-                var knob = new Rectangle(trackX + fillW - 8, rect.Y + rect.Height / 2 - 8, 16, 16);
-                g.FillEllipse(Brushes.White, knob);
-                using (var accPen = new Pen(BelmenoUI.Accent, 3f)) g.DrawEllipse(accPen, knob);
+                BelmenoUI.DrawLevelSlider(g, rect, item.LevelIndex);
             }
 
             private void belmeno_PaintFormat(Graphics g, BelmenoImageItem item, Rectangle rect)
