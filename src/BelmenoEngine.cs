@@ -60,6 +60,9 @@ namespace GalveVan
             try
             {
                 bool belmeno_isGif = Path.GetExtension(item.SourcePath).ToLowerInvariant() == ".gif";
+                // The temp file is written beside the target, so its folder must exist first.
+                string belmeno_destDir = Path.GetDirectoryName(belmeno_outPath);
+                if (!string.IsNullOrEmpty(belmeno_destDir)) Directory.CreateDirectory(belmeno_destDir);
                 using (MagickImageCollection belmeno_frames = new MagickImageCollection(item.SourcePath))
                 {
                     if (belmeno_frames.Count == 0) throw new InvalidDataException("图片无有效帧");
@@ -118,8 +121,6 @@ namespace GalveVan
                 {
                     throw new IOException("编码结果为空");
                 }
-                string belmeno_destDir = Path.GetDirectoryName(belmeno_outPath);
-                if (!string.IsNullOrEmpty(belmeno_destDir)) Directory.CreateDirectory(belmeno_destDir);
                 // Only Overwrite mode deletes an existing target. In other modes an existing file
                 // makes File.Move throw, and that is reported as an item error.
                 if (settings.OutputMode == BelmenoOutputMode.Overwrite && File.Exists(belmeno_outPath))
