@@ -669,6 +669,7 @@ namespace GalveVan
                 // items again, including those already done.
                 item.OutputPath = belmeno_ResolveOutputPath(item, mode);
             }
+            List<BelmenoImageItem> belmeno_run = belmeno_items.ToList();
             belmeno_busy = true;
             belmeno_cancelRequested = false;
             belmeno_successFolder = "";
@@ -691,9 +692,10 @@ namespace GalveVan
                 {
                     int index = 0;
                     object progressLock = new object();
-                    // This enumerates belmeno_items directly, which is why clear, remove, reset
-                    // and batch apply all refuse to run while belmeno_busy is set.
-                    Parallel.ForEach(belmeno_items,
+                    // This enumerates the items as they were at the start, so rows added while
+                    // busy wait for the next run. Clear, remove, reset and batch apply still
+                    // refuse to run while belmeno_busy is set.
+                    Parallel.ForEach(belmeno_run,
                         new ParallelOptions { MaxDegreeOfParallelism = workers, CancellationToken = belmeno_cts.Token },
                         belmeno_item =>
                         {
@@ -765,10 +767,10 @@ namespace GalveVan
                     return;
                 }
                 belmeno_RefreshBatch();
-                List<BelmenoImageItem> failedList = belmeno_items.Where(i => i.Status == BelmenoItemStatus.Failed).ToList();
+                List<BelmenoImageItem> failedList = belmeno_run.Where(i => i.Status == BelmenoItemStatus.Failed).ToList();
                 if (failedList.Count > 0)
                 {
-                    int succ = belmeno_items.Count - failedList.Count;
+                    int succ = belmeno_run.Count - failedList.Count;
                     List<string> failures = failedList.Select(i => i.FileName + "：" + (i.Error ?? "未知错误")).ToList();
                     // Recomputed in list order, so the summary names the first successful item in
                     // the list rather than whichever finished first. It holds an output file path,

@@ -134,10 +134,10 @@ namespace GalveVan
         }
 
         /// <summary>
-        /// Clicks 开始处理 and waits until the run is over. When a dialog opens, its texts are
-        /// returned and the button named answer closes it.
+        /// Clicks 开始处理, runs during while busy, and waits until the run is over. When a
+        /// dialog opens, its texts are returned and the button named answer closes it.
         /// </summary>
-        public string Process(string answer = "确定")
+        public string Process(string answer = "确定", Action during = null)
         {
             string belmeno_seen = null;
             System.Windows.Forms.Timer belmeno_timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -151,6 +151,7 @@ namespace GalveVan
             };
             belmeno_timer.Start();
             Click("开始处理");
+            if (during != null) during();
             Pump(() => !Get<bool>(Form, "belmeno_busy"));
             belmeno_timer.Dispose();
             return belmeno_seen;

@@ -256,6 +256,7 @@ namespace GalveVan
         {
             string belmeno_a = belmeno_Image("a.png", 1200);
             string belmeno_b = belmeno_Image("b.png", 1000);
+            string belmeno_c = belmeno_Image("c.png", 900);
             belmeno_fixture.Run(() =>
             {
                 using (BelmenoDriver belmeno_d = new BelmenoDriver(null))
@@ -266,11 +267,13 @@ namespace GalveVan
                     Assert.All(belmeno_d.Items, i => Assert.Equal(BelmenoItemStatus.Done, i.Status));
                     Assert.True(File.Exists(Path.Combine(belmeno_dir, "a_galvevan.webp")));
 
-                    // The second run finds a's output in the way.
+                    // The second run finds a's output in the way; c, dropped while it runs,
+                    // waits for the next run and is not counted.
                     File.Delete(Path.Combine(belmeno_dir, "b_galvevan.webp"));
-                    string belmeno_summary = belmeno_d.Process();
+                    string belmeno_summary = belmeno_d.Process("确定", () => belmeno_d.Drop(belmeno_c));
                     Assert.Equal(BelmenoItemStatus.Failed, belmeno_d.Items[0].Status);
                     Assert.Equal(BelmenoItemStatus.Done, belmeno_d.Items[1].Status);
+                    Assert.Equal(BelmenoItemStatus.Waiting, belmeno_d.Items[2].Status);
                     Assert.Contains("成功 1 张，失败 1 张", belmeno_summary);
                     Assert.Contains("a.png：", belmeno_summary);
 
