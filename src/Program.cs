@@ -33,14 +33,22 @@ namespace GalveVan
         private static void belmeno_Bootstrap()
         {
             // Serves only the two Magick.NET assemblies, from embedded resources named
-            // "GalveVan.Res.<name>.dll". Any other name, or a missing resource, returns null and
-            // normal resolution continues.
+            // "GalveVan.Res.<name>.dll", each loaded once and handed out again when asked for
+            // anew. Any other name, or a missing resource, returns null and normal resolution
+            // continues.
             AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs args)
             {
                 string belmeno_name = new AssemblyName(args.Name).Name;
                 if (belmeno_name != "Magick.NET-Q8-AnyCPU" && belmeno_name != "Magick.NET.Core")
                 {
                     return null;
+                }
+                foreach (Assembly belmeno_loaded in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    if (belmeno_loaded.GetName().Name == belmeno_name)
+                    {
+                        return belmeno_loaded;
+                    }
                 }
                 string belmeno_key = belmeno_ResPrefix + belmeno_name + ".dll";
                 using (Stream belmeno_stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(belmeno_key))

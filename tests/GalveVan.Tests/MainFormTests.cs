@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -45,6 +46,12 @@ namespace GalveVan
                     Assert.False(BelmenoDriver.Get<Control>(belmeno_d.Form, "belmeno_batch").Visible);
                 }
             });
+            // The start's resolver, asked twice for Magick.NET.Core, hands out one copy.
+            Delegate belmeno_resolve = BelmenoDriver.Get<Delegate>(AppDomain.CurrentDomain, "AssemblyResolve").GetInvocationList()
+                .First(h => h.Method.DeclaringType.Assembly == typeof(Program).Assembly);
+            ResolveEventArgs belmeno_args = new ResolveEventArgs(typeof(ImageMagick.MagickFormat).Assembly.FullName);
+            Assert.Equal("Magick.NET.Core", new AssemblyName(belmeno_args.Name).Name);
+            Assert.Same(belmeno_resolve.DynamicInvoke(null, belmeno_args), belmeno_resolve.DynamicInvoke(null, belmeno_args));
         }
 
         [Fact]
