@@ -124,7 +124,7 @@ namespace GalveVan {
                 if(belmeno_leftImage!=null) {
                     // The clip is restored afterwards, so the divider, cards and button draw
                     // unclipped.
-                    Region oldClip=g.Clip;
+                    using Region oldClip=g.Clip;
                     g.SetClip(leftRect);
                     // Both images are stretched over the same full rectangle, and only the clip
                     // differs. This keeps the two halves pixel-aligned at the divider.
@@ -142,7 +142,7 @@ namespace GalveVan {
                 // Without a right image, the left one is shown on both sides.
                 Bitmap rightResult=belmeno_rightImage??belmeno_leftImage;
                 if(rightResult!=null) {
-                    Region oldClip=g.Clip;
+                    using Region oldClip=g.Clip;
                     g.SetClip(rightRect);
                     g.DrawImage(rightResult,rect);
                     g.Clip=oldClip;
@@ -167,9 +167,9 @@ namespace GalveVan {
             TextRenderer.DrawText(g,"退出预览",BelmenoUI.Font85,exitBtnRect,Color.FromArgb(51,51,51),TextFormatFlags.HorizontalCenter|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
         }
         private void belmeno_DrawCard(Graphics g,int anchorX,int y,bool rightAlign,string title,string value1,string value2) {
-            StringFormat typo=BelmenoUI.Typographic();
+            using StringFormat typo=BelmenoUI.Typographic();
             Font font8=BelmenoUI.Font8;
-            Font font8b=new Font("Microsoft YaHei UI",8.5f,FontStyle.Bold);
+            Font font8b=BelmenoUI.Font85Bold;
             float w1=g.MeasureString(title,font8,int.MaxValue,typo).Width;
             float w2=g.MeasureString(value1,font8b,int.MaxValue,typo).Width;
             float w3=g.MeasureString(value2,font8b,int.MaxValue,typo).Width;

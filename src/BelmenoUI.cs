@@ -46,9 +46,11 @@ namespace GalveVan
         public static Font Font9 = new Font("Microsoft YaHei UI", 9f);
         public static Font Font9Bold = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold);
         public static Font Font85 = new Font("Microsoft YaHei UI", 8.5f);
+        public static Font Font85Bold = new Font("Microsoft YaHei UI", 8.5f, FontStyle.Bold);
         public static Font Font8 = new Font("Microsoft YaHei UI", 8f);
         public static Font Font8Bold = new Font("Microsoft YaHei UI", 8f, FontStyle.Bold);
         public static Font Font75 = new Font("Microsoft YaHei UI", 7.5f);
+        public static Font Font65 = new Font("Microsoft YaHei UI", 6.5f);
 
         /// <summary>
         /// The arc diameter is clamped to the shorter side so the corners never overlap, e.g.
@@ -107,7 +109,7 @@ namespace GalveVan
         {
             // Null returns "" and an empty string returns unchanged.
             if (string.IsNullOrEmpty(text)) return text ?? "";
-            StringFormat belmeno_sf = Typographic();
+            using StringFormat belmeno_sf = Typographic();
             if (g.MeasureString(text, font, int.MaxValue, belmeno_sf).Width <= maxWidth) return text;
 
             int belmeno_extIndex = text.LastIndexOf('.');
@@ -268,7 +270,7 @@ namespace GalveVan
             {
                 int belmeno_tabW = r.Width / 3;
                 int belmeno_topTab = r.Y + r.Height / 2 - 1;
-                GraphicsPath belmeno_path = new GraphicsPath();
+                using GraphicsPath belmeno_path = new GraphicsPath();
                 belmeno_path.AddLines(new Point[]
                 {
                     new Point(r.X, r.Y + 3),
@@ -280,7 +282,7 @@ namespace GalveVan
                 });
                 belmeno_path.CloseFigure();
                 if (filled)
-                    g.FillPath(new SolidBrush(color), belmeno_path);
+                    using (SolidBrush belmeno_brush = new SolidBrush(color)) g.FillPath(belmeno_brush, belmeno_path);
                 else
                     g.DrawPath(belmeno_pen, belmeno_path);
                 g.DrawLines(belmeno_pen, new Point[]

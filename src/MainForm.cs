@@ -1332,7 +1332,7 @@ namespace GalveVan
                 // first row is 1 and the last is (100 + 400 + 77) / 78 = 7, capped at the final
                 // item.
                 int lastRow = Math.Min(belmeno_owner.belmeno_items.Count - 1, (belmeno_scroll + belmeno_RowsRegion() + belmeno_RowH - 1) / belmeno_RowH);
-                var sf = BelmenoUI.Typographic();
+                using var sf = BelmenoUI.Typographic();
                 for (int row = firstRow; row <= lastRow; row++)
                 {
                     int y = belmeno_HeadH + row * belmeno_RowH - belmeno_scroll;
@@ -1426,10 +1426,10 @@ namespace GalveVan
                 }
                 // The rounded clip is restored afterwards so later columns in the row are not
                 // clipped. A null thumbnail, still loading or failed, leaves just the background.
-                Region oldClip = g.Clip;
+                using Region oldClip = g.Clip;
                 using (GraphicsPath p = BelmenoUI.RoundedRect(r, 8))
                 {
-                    g.Clip = new Region(p);
+                    g.SetClip(p);
                     using (var tbBrush = new SolidBrush(BelmenoUI.ThumbBg)) g.FillPath(tbBrush, p);
                     if (thumb != null) g.DrawImage(thumb, r);
                     g.Clip = oldClip;
@@ -1468,13 +1468,13 @@ namespace GalveVan
                 string txt = item.OutFormat == BelmenoOutFormat.Png ? "PNG" : (item.OutFormat == BelmenoOutFormat.Jpeg ? "JPEG" : "WEBP");
                 TextRenderer.DrawText(g, txt, BelmenoUI.Font85, new Rectangle(fr.X + 10, fr.Y, 60, fr.Height),
                     BelmenoUI.TextDark, TextFormatFlags.VerticalCenter);
-                TextRenderer.DrawText(g, "▼", new Font("Microsoft YaHei UI", 6.5f), new Rectangle(fr.Right - 22, fr.Y, 18, fr.Height),
+                TextRenderer.DrawText(g, "▼", BelmenoUI.Font65, new Rectangle(fr.Right - 22, fr.Y, 18, fr.Height),
                     BelmenoUI.TextMuted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
 
             private void belmeno_PaintDuo(Graphics g, string tag1, string oldVal, string tag2, string newVal, Rectangle rect)
             {
-                StringFormat sf = BelmenoUI.Typographic();
+                using StringFormat sf = BelmenoUI.Typographic();
                 int topY = rect.Y + 20;
                 SizeF oldSz = g.MeasureString(oldVal, BelmenoUI.Font85, int.MaxValue, sf);
                 SizeF tagSz = g.MeasureString(tag1, BelmenoUI.Font75, int.MaxValue, sf);
