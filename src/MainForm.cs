@@ -362,14 +362,15 @@ namespace GalveVan
 
         private void belmeno_QueueThumbnail(BelmenoImageItem item)
         {
-            // An entry appears only after the decode task has finished, so this skips items whose
-            // thumbnail is done or recorded as failed.
+            // A null entry is claimed before the decode task starts, so this skips items whose
+            // thumbnail is loading, done or recorded as failed.
             lock (belmeno_thumbLock)
             {
                 if (belmeno_thumbs.ContainsKey(item.Id))
                 {
                     return;
                 }
+                belmeno_thumbs[item.Id] = null;
             }
             string id = item.Id;
             string src = item.SourcePath;
@@ -407,8 +408,9 @@ namespace GalveVan
                 {
                     // A null entry records a failed decode. The row then paints only the thumbnail
                     // background, and belmeno_QueueThumbnail does not start another job for this
-                    // Id.
-                    belmeno_thumbs[id] = bmp;
+                    // Id. An entry that is gone was removed or cleared meanwhile, so the bitmap is
+                    // dropped.
+                    if (belmeno_thumbs.ContainsKey(id)) belmeno_thumbs[id] = bmp; else if (bmp != null) bmp.Dispose();
                 }
                 try
                 {
