@@ -1798,7 +1798,7 @@ namespace GalveVan
                     string label = belmeno_owner.belmeno_cancelRequested
                         ? "正在取消… " + belmeno_owner.belmeno_progressDone + "/" + belmeno_owner.belmeno_progressTotal
                         : "处理中… " + belmeno_owner.belmeno_progressDone + "/" + belmeno_owner.belmeno_progressTotal
-                          + "（并发 " + Math.Max(1, Environment.ProcessorCount > 4 ? Environment.ProcessorCount - 1 : Environment.ProcessorCount) + " 线程）";
+                          + "（并发 " + Math.Max(1, Math.Min(Environment.ProcessorCount > 4 ? Environment.ProcessorCount - 1 : Environment.ProcessorCount, belmeno_owner.belmeno_progressTotal)) + " 线程）";
                     TextRenderer.DrawText(g, label, BelmenoUI.Font85, new Rectangle(16 + pw + 16, nodeY, Width - pw - 48, 24),
                         BelmenoUI.TextMid, TextFormatFlags.VerticalCenter);
                     return;
