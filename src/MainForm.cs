@@ -44,6 +44,7 @@ namespace GalveVan
         private CancellationTokenSource belmeno_cts;
         private int belmeno_progressDone;
         private int belmeno_progressTotal;
+        private int belmeno_workers;
         private bool belmeno_cancelRequested;
 
         private BelmenoListPanel belmeno_list;
@@ -687,6 +688,7 @@ namespace GalveVan
             // below 1.
             int workers = cores > 4 ? cores - 1 : cores;
             workers = Math.Max(1, Math.Min(workers, belmeno_items.Count));
+            belmeno_workers = workers;
 
             try
             {
@@ -1798,7 +1800,7 @@ namespace GalveVan
                     string label = belmeno_owner.belmeno_cancelRequested
                         ? "正在取消… " + belmeno_owner.belmeno_progressDone + "/" + belmeno_owner.belmeno_progressTotal
                         : "处理中… " + belmeno_owner.belmeno_progressDone + "/" + belmeno_owner.belmeno_progressTotal
-                          + "（并发 " + Math.Max(1, Math.Min(Environment.ProcessorCount > 4 ? Environment.ProcessorCount - 1 : Environment.ProcessorCount, belmeno_owner.belmeno_progressTotal)) + " 线程）";
+                          + "（并发 " + belmeno_owner.belmeno_workers + " 线程）";
                     TextRenderer.DrawText(g, label, BelmenoUI.Font85, new Rectangle(16 + pw + 16, nodeY, Width - pw - 48, 24),
                         BelmenoUI.TextMid, TextFormatFlags.VerticalCenter);
                     return;
