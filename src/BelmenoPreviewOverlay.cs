@@ -169,10 +169,10 @@ namespace GalveVan {
         private void belmeno_DrawCard(Graphics g,int anchorX,int y,bool rightAlign,string title,string value1,string value2) {
             using StringFormat typo=BelmenoUI.Typographic();
             Font font8=BelmenoUI.Font8;
-            Font font8b=BelmenoUI.Font85Bold;
+            Font font85b=BelmenoUI.Font85Bold;
             float w1=g.MeasureString(title,font8,int.MaxValue,typo).Width;
-            float w2=g.MeasureString(value1,font8b,int.MaxValue,typo).Width;
-            float w3=g.MeasureString(value2,font8b,int.MaxValue,typo).Width;
+            float w2=g.MeasureString(value1,font85b,int.MaxValue,typo).Width;
+            float w3=g.MeasureString(value2,font85b,int.MaxValue,typo).Width;
             // Card width is the widest of the three measured lines plus 12 px padding each side.
             // For example, a widest line of 80.6 gives 80+24=104.
             int w=(int)Math.Max(Math.Max(Math.Max(0f,w1),w2),w3)+24;
@@ -188,8 +188,8 @@ namespace GalveVan {
             // The text box is w-12 wide. It is offset 12 px when left-aligned and starts at the
             // card edge when right-aligned, so each side keeps a 12 px margin.
             TextRenderer.DrawText(g,title,font8,new Rectangle(rect.X+(rightAlign?0:12),rect.Y+7,w-12,16),Color.FromArgb(200,Color.White),flags);
-            TextRenderer.DrawText(g,value1,font8b,new Rectangle(rect.X+(rightAlign?0:12),rect.Y+25,w-12,16),Color.White,flags);
-            TextRenderer.DrawText(g,value2,font8b,new Rectangle(rect.X+(rightAlign?0:12),rect.Y+43,w-12,16),Color.White,flags);
+            TextRenderer.DrawText(g,value1,font85b,new Rectangle(rect.X+(rightAlign?0:12),rect.Y+25,w-12,16),Color.White,flags);
+            TextRenderer.DrawText(g,value2,font85b,new Rectangle(rect.X+(rightAlign?0:12),rect.Y+43,w-12,16),Color.White,flags);
         }
         protected override void Dispose(bool disposing) {
             if(disposing) {

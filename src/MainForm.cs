@@ -39,7 +39,7 @@ namespace GalveVan
         private readonly object belmeno_thumbLock = new object();
         private int belmeno_seq;
         private BelmenoSettings belmeno_settings;
-        private string belmeno_successFolder = "";
+        private string belmeno_successPath = "";
         private bool belmeno_busy;
         private CancellationTokenSource belmeno_cts;
         private int belmeno_progressDone;
@@ -585,7 +585,7 @@ namespace GalveVan
         {
             Bitmap before = belmeno_PrepareBitmap(item.SourcePath);
             Bitmap after = null;
-            bool beforePending = true;
+            bool isEstimate = true;
             string newSize = "约" + BelmenoFormatBytes(item.EstimatedBytes);
             string newDim = item.EstimatedSize.Width + "×" + item.EstimatedSize.Height + "px";
             double savedPct = item.EstimatedSavedPercent;
@@ -596,7 +596,7 @@ namespace GalveVan
                 after = belmeno_PrepareBitmap(item.OutputPath);
                 if (after != null)
                 {
-                    beforePending = false;
+                    isEstimate = false;
                     newSize = BelmenoFormatBytes(item.OutputBytes);
                     newDim = item.OutputSize.Width + "×" + item.OutputSize.Height + "px";
                     // Measured saving from the real output. It is negative when the output is
@@ -604,7 +604,7 @@ namespace GalveVan
                     savedPct = item.SourceBytes > 0 ? (1.0 - (double)item.OutputBytes / item.SourceBytes) * 100.0 : 0;
                 }
             }
-            belmeno_overlay.Open(before, after, beforePending,
+            belmeno_overlay.Open(before, after, isEstimate,
                 BelmenoFormatBytes(item.SourceBytes),
                 item.SourceWidth + "×" + item.SourceHeight + "px",
                 newSize, newDim,
@@ -675,7 +675,7 @@ namespace GalveVan
             List<BelmenoImageItem> belmeno_run = belmeno_items.ToList();
             belmeno_busy = true;
             belmeno_cancelRequested = false;
-            belmeno_successFolder = "";
+            belmeno_successPath = "";
             belmeno_progressDone = 0;
             belmeno_progressTotal = belmeno_items.Count;
             belmeno_cts = new CancellationTokenSource();
@@ -735,9 +735,9 @@ namespace GalveVan
                                         belmeno_item.IsFirstFrame = result.FirstFrame;
                                         // Keeps the output file path of the first item to finish
                                         // successfully. The summary after the run may replace it.
-                                        if (string.IsNullOrEmpty(belmeno_successFolder))
+                                        if (string.IsNullOrEmpty(belmeno_successPath))
                                         {
-                                            belmeno_successFolder = result.OutputPath;
+                                            belmeno_successPath = result.OutputPath;
                                         }
                                     }
                                     else
@@ -779,10 +779,10 @@ namespace GalveVan
                     // Recomputed in list order, so the summary names the first successful item in
                     // the list rather than whichever finished first. It holds an output file path,
                     // or "" when none succeeded.
-                    belmeno_successFolder = belmeno_items
+                    belmeno_successPath = belmeno_items
                         .Where(i => i.Status == BelmenoItemStatus.Done && !string.IsNullOrEmpty(i.OutputPath))
                         .Select(i => i.OutputPath).FirstOrDefault() ?? "";
-                    BelmenoAlertDialog.ShowSummary(this, belmeno_successFolder, succ, failures);
+                    BelmenoAlertDialog.ShowSummary(this, belmeno_successPath, succ, failures);
                 }
                 else
                 {
@@ -795,7 +795,7 @@ namespace GalveVan
             }
             catch (Exception ex)
             {
-                BelmenoAlertDialog.ShowSummary(this, belmeno_successFolder,
+                BelmenoAlertDialog.ShowSummary(this, belmeno_successPath,
                     belmeno_items.Count(i => i.Status == BelmenoItemStatus.Done),
                     new List<string> { "处理异常：" + ex.Message });
             }
