@@ -160,11 +160,10 @@ namespace GalveVan {
             belmeno_DrawCard(g,belmeno_imgRect.Left+12,belmeno_imgRect.Top+12,false,"压缩前",belmeno_bytesBefore,belmeno_sizeBefore);
             string afterTitle=belmeno_isEstimate?"压缩后（预计）":"压缩后";
             belmeno_DrawCard(g,belmeno_imgRect.Right-12,belmeno_imgRect.Top+12,true,afterTitle,belmeno_bytesAfter+"  "+belmeno_percentText,belmeno_sizeAfter);
-            Rectangle exitBtnRect=new Rectangle(belmeno_exitRect.Location,belmeno_exitRect.Size);
             using(SolidBrush bg=new SolidBrush(Color.FromArgb(232,232,232)))
-            using(GraphicsPath path=BelmenoUI.RoundedRect(exitBtnRect,6))
+            using(GraphicsPath path=BelmenoUI.RoundedRect(belmeno_exitRect,6))
                 g.FillPath(bg,path);
-            TextRenderer.DrawText(g,"退出预览",BelmenoUI.Font85,exitBtnRect,Color.FromArgb(51,51,51),TextFormatFlags.HorizontalCenter|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g,"退出预览",BelmenoUI.Font85,belmeno_exitRect,Color.FromArgb(51,51,51),TextFormatFlags.HorizontalCenter|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
         }
         private void belmeno_DrawCard(Graphics g,int anchorX,int y,bool rightAlign,string title,string value1,string value2) {
             using StringFormat typo=BelmenoUI.Typographic();

@@ -73,7 +73,7 @@ namespace GalveVan
 
         private static string belmeno_VersionText()
         {
-            System.Reflection.AssemblyInformationalVersionAttribute attr = typeof(BelmenoSelfTest).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>();
+            AssemblyInformationalVersionAttribute attr = typeof(BelmenoSelfTest).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
             return attr != null ? attr.InformationalVersion : "0.1.01";
         }
     }

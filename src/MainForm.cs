@@ -133,13 +133,12 @@ namespace GalveVan
             belmeno_fmtMenu = new ContextMenuStrip();
             foreach (string f in new[] { "PNG", "JPEG", "WEBP" })
             {
-                string captured = f;
-                belmeno_fmtMenu.Items.Add(captured, null,
+                belmeno_fmtMenu.Items.Add(f, null,
                     (s, e) =>
                     {
                         if (belmeno_fmtMenuTarget != null)
                         {
-                            belmeno_fmtMenuTarget.OutFormat = belmeno_ParseFormat(captured);
+                            belmeno_fmtMenuTarget.OutFormat = belmeno_ParseFormat(f);
                             belmeno_fmtMenuTarget.belmeno_RefreshEstimate();
                             belmeno_list.Invalidate();
                         }

@@ -66,7 +66,7 @@ namespace GalveVan
         {
             if (width <= 0 || height <= 0) return Size.Empty;
             if (maxEdge <= 0 || (width <= maxEdge && height <= maxEdge)) return new Size(width, height);
-            double belmeno_ratio = (double)maxEdge / (double)Math.Max(width, height);
+            double belmeno_ratio = (double)maxEdge / Math.Max(width, height);
             // The floor of 1 keeps thin strips from rounding to zero, e.g. 10000x2 at 400 gives
             // 400x1.
             return new Size(Math.Max(1, (int)Math.Round(width * belmeno_ratio)),
@@ -114,7 +114,7 @@ namespace GalveVan
             // becomes 1 and the estimate rests on quality alone.
             long belmeno_srcPx = (long)Math.Max(1, SourceWidth) * Math.Max(1, SourceHeight);
             long belmeno_dstPx = (long)Math.Max(1, EstimatedSize.Width) * Math.Max(1, EstimatedSize.Height);
-            double belmeno_ratio = belmeno_srcPx > 0 ? (double)belmeno_dstPx / (double)belmeno_srcPx : 1.0;
+            double belmeno_ratio = belmeno_srcPx > 0 ? (double)belmeno_dstPx / belmeno_srcPx : 1.0;
             double belmeno_qFactor = 1.0;
             if (OutFormat != BelmenoOutFormat.Png)
             {
