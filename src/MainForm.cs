@@ -1568,7 +1568,7 @@ namespace GalveVan
                 }
                 int ilTop = box.Y + 57;
                 var il = new Rectangle(box.X + box.Width / 2 - 26, ilTop, 52, 46);
-                using (var iconPen = new Pen(Color.FromArgb(139, 144, 160), 1.4f))
+                using (var iconPen = new Pen(BelmenoUI.IconIdle, 1.4f))
                 {
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     using (GraphicsPath framePath = BelmenoUI.RoundedRect(il, 4)) g.DrawPath(iconPen, framePath);
@@ -1732,7 +1732,7 @@ namespace GalveVan
             {
                 // Fixed just right of the mode box (80 + 180 + 10), and only hit-tested and
                 // painted in CustomFolder mode.
-                return new Rectangle(270, 10, 32, 32);
+                return new Rectangle(belmeno_ModeBoxX + belmeno_ModeBoxW + 10, 10, 32, 32);
             }
 
             private bool belmeno_FolderVisible()

@@ -37,16 +37,16 @@ namespace GalveVan
         /// </summary>
         public static readonly BelmenoLevel[] belmeno_Levels = new BelmenoLevel[]
         {
-            new BelmenoLevel{ Index = 1, MaxEdge = 400,  Label = "400px",  Note = "公众号次条封面 / 头像",   Quality = 85 },
-            new BelmenoLevel{ Index = 2, MaxEdge = 750,  Label = "750px",  Note = "电商详情图宽",              Quality = 85 },
-            new BelmenoLevel{ Index = 3, MaxEdge = 900,  Label = "900px",  Note = "公众号头条封面",            Quality = 85 },
-            new BelmenoLevel{ Index = 4, MaxEdge = 1080, Label = "1080px", Note = "正文配图 / 小红书 / 朋友圈", Quality = 85 },
-            new BelmenoLevel{ Index = 5, MaxEdge = 1200, Label = "1200px", Note = "微博头条封面",              Quality = 85 },
-            new BelmenoLevel{ Index = 6, MaxEdge = 1280, Label = "1280px", Note = "YouTube 封面",              Quality = 85 },
-            new BelmenoLevel{ Index = 7, MaxEdge = 1440, Label = "1440px", Note = "小红书 3:4 竖图",           Quality = 85 },
-            new BelmenoLevel{ Index = 8, MaxEdge = 1920, Label = "1920px", Note = "抖音 / 视频号",              Quality = 85 },
-            new BelmenoLevel{ Index = 9, MaxEdge = 2560, Label = "2560px", Note = "高清母版",                    Quality = 85 },
-            new BelmenoLevel{ Index = 10, MaxEdge = 0,   Label = "原尺寸", Note = "中等质量压缩",                Quality = 70 },
+            new BelmenoLevel{ Index = 1, MaxEdge = 400,  Label = "400px",  Note = "公众号次条封面 / 头像",   Quality = belmeno_SoftQuality },
+            new BelmenoLevel{ Index = 2, MaxEdge = 750,  Label = "750px",  Note = "电商详情图宽",              Quality = belmeno_SoftQuality },
+            new BelmenoLevel{ Index = 3, MaxEdge = 900,  Label = "900px",  Note = "公众号头条封面",            Quality = belmeno_SoftQuality },
+            new BelmenoLevel{ Index = 4, MaxEdge = 1080, Label = "1080px", Note = "正文配图 / 小红书 / 朋友圈", Quality = belmeno_SoftQuality },
+            new BelmenoLevel{ Index = 5, MaxEdge = 1200, Label = "1200px", Note = "微博头条封面",              Quality = belmeno_SoftQuality },
+            new BelmenoLevel{ Index = 6, MaxEdge = 1280, Label = "1280px", Note = "YouTube 封面",              Quality = belmeno_SoftQuality },
+            new BelmenoLevel{ Index = 7, MaxEdge = 1440, Label = "1440px", Note = "小红书 3:4 竖图",           Quality = belmeno_SoftQuality },
+            new BelmenoLevel{ Index = 8, MaxEdge = 1920, Label = "1920px", Note = "抖音 / 视频号",              Quality = belmeno_SoftQuality },
+            new BelmenoLevel{ Index = 9, MaxEdge = 2560, Label = "2560px", Note = "高清母版",                    Quality = belmeno_SoftQuality },
+            new BelmenoLevel{ Index = 10, MaxEdge = 0,   Label = "原尺寸", Note = "中等质量压缩",                Quality = belmeno_HardQuality },
         };
 
         public static BelmenoLevel belmeno_GetLevel(int index)
