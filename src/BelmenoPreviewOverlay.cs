@@ -1,10 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Linq;
 using System.Windows.Forms;
-using ImageMagick;
 
 namespace GalveVan {
     /// <summary>
