@@ -585,7 +585,7 @@ namespace GalveVan
             Bitmap before = belmeno_PrepareBitmap(item.SourcePath);
             Bitmap after = null;
             bool isEstimate = true;
-            string newSize = "约" + BelmenoFormatBytes(item.EstimatedBytes);
+            string newSize = "约" + belmeno_FormatBytes(item.EstimatedBytes);
             string newDim = item.EstimatedSize.Width + "×" + item.EstimatedSize.Height + "px";
             double savedPct = item.EstimatedSavedPercent;
             // The after image is used only for a finished item whose output still exists and
@@ -596,7 +596,7 @@ namespace GalveVan
                 if (after != null)
                 {
                     isEstimate = false;
-                    newSize = BelmenoFormatBytes(item.OutputBytes);
+                    newSize = belmeno_FormatBytes(item.OutputBytes);
                     newDim = item.OutputSize.Width + "×" + item.OutputSize.Height + "px";
                     // Measured saving from the real output. It is negative when the output is
                     // larger, and the overlay text clamps that to 0%.
@@ -604,7 +604,7 @@ namespace GalveVan
                 }
             }
             belmeno_overlay.Open(before, after, isEstimate,
-                BelmenoFormatBytes(item.SourceBytes),
+                belmeno_FormatBytes(item.SourceBytes),
                 item.SourceWidth + "×" + item.SourceHeight + "px",
                 newSize, newDim,
                 "↓" + Math.Max(0, (int)Math.Round(savedPct)) + "%");
@@ -867,7 +867,7 @@ namespace GalveVan
         /// Thresholds are 1024-based: 1023 gives "1023B", 1536 gives "2KB" and 1572864 gives
         /// "1.50MB".
         /// </summary>
-        internal static string BelmenoFormatBytes(long bytes)
+        internal static string belmeno_FormatBytes(long bytes)
         {
             if (bytes < 1024) return bytes + "B";
             if (bytes < 1024 * 1024) return (bytes / 1024.0).ToString("0") + "KB";
@@ -908,16 +908,16 @@ namespace GalveVan
 
         internal string belmeno_VolOld(BelmenoImageItem item)
         {
-            return BelmenoFormatBytes(item.SourceBytes);
+            return belmeno_FormatBytes(item.SourceBytes);
         }
 
         internal string belmeno_VolNew(BelmenoImageItem item)
         {
             if (item.Status == BelmenoItemStatus.Done && item.OutputBytes > 0)
             {
-                return BelmenoFormatBytes(item.OutputBytes);
+                return belmeno_FormatBytes(item.OutputBytes);
             }
-            return "约" + BelmenoFormatBytes(item.EstimatedBytes);
+            return "约" + belmeno_FormatBytes(item.EstimatedBytes);
         }
 
         internal string belmeno_DropText(BelmenoImageItem item)

@@ -142,9 +142,9 @@ namespace GalveVan
         [Fact]
         public void FormatBytesSwitchesUnitsAt1024()
         {
-            Assert.Equal("1023B", MainForm.BelmenoFormatBytes(1023));
-            Assert.Equal("2KB", MainForm.BelmenoFormatBytes(1536));
-            Assert.Equal("1.50MB", MainForm.BelmenoFormatBytes(1572864));
+            Assert.Equal("1023B", MainForm.belmeno_FormatBytes(1023));
+            Assert.Equal("2KB", MainForm.belmeno_FormatBytes(1536));
+            Assert.Equal("1.50MB", MainForm.belmeno_FormatBytes(1572864));
         }
 
         [Fact]
