@@ -10,7 +10,6 @@ namespace GalveVan
     /// </summary>
     internal sealed class BelmenoSlider : Control
     {
-        private const int belmeno_TrackW = 110;
         private int belmeno_value = 1;
         private bool belmeno_dragging;
 
@@ -34,26 +33,18 @@ namespace GalveVan
             }
         }
 
-        private void belmeno_SetFromX(int x)
-        {
-            // Same mapping as BelmenoListPanel.belmeno_SetRowLevel.
-            int belmeno_trackX = (Width - belmeno_TrackW) / 2;
-            float belmeno_pos = Math.Max(0f, Math.Min(1f, (float)(x - belmeno_trackX) / belmeno_TrackW));
-            Value = 1 + (int)Math.Round(belmeno_pos * 9);
-        }
-
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
             if (e.Button != MouseButtons.Left) return;
             belmeno_dragging = true;
-            belmeno_SetFromX(e.X);
+            Value = BelmenoUI.LevelAt(ClientRectangle, e.X);
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
-            if (belmeno_dragging) belmeno_SetFromX(e.X);
+            if (belmeno_dragging) Value = BelmenoUI.LevelAt(ClientRectangle, e.X);
         }
 
         protected override void OnMouseUp(MouseEventArgs e)

@@ -6,6 +6,8 @@ namespace GalveVan
 {
     internal static class BelmenoUI
     {
+        private const int belmeno_LevelTrackW = 110;
+
         public static readonly Color WindowBg = Color.FromArgb(0xF4, 0xF5, 0xF9);
         public static readonly Color White = Color.White;
         public static readonly Color HeaderBg = Color.FromArgb(0xFB, 0xFB, 0xFE);
@@ -301,10 +303,9 @@ namespace GalveVan
         /// </summary>
         public static void DrawLevelSlider(Graphics g, Rectangle rect, int level)
         {
-            const int trackW = 110;
-            int trackX = rect.X + (rect.Width - trackW) / 2;
+            int trackX = rect.X + (rect.Width - belmeno_LevelTrackW) / 2;
             int trackY = rect.Y + rect.Height / 2 - 3;
-            var track = new Rectangle(trackX, trackY, trackW, 6);
+            var track = new Rectangle(trackX, trackY, belmeno_LevelTrackW, 6);
             using (var trackBrush = new SolidBrush(BelmenoUI.TrackGray))
             using (GraphicsPath p = BelmenoUI.RoundedRect(track, 3))
             {
@@ -313,7 +314,7 @@ namespace GalveVan
             // Level 1 draws an empty track and level 10 a full one, and each step adds about
             // 12 px of the 110 px track.
             float fill = (level - 1) / 9f;
-            int fillW = (int)Math.Round(trackW * fill);
+            int fillW = (int)Math.Round(belmeno_LevelTrackW * fill);
             if (fillW > 0)
             {
                 var fillRect = new Rectangle(trackX, trackY, fillW, 6);
@@ -326,6 +327,18 @@ namespace GalveVan
             var knob = new Rectangle(trackX + fillW - 8, rect.Y + rect.Height / 2 - 8, 16, 16);
             g.FillEllipse(Brushes.White, knob);
             using (var accPen = new Pen(BelmenoUI.Accent, 3f)) g.DrawEllipse(accPen, knob);
+        }
+
+        /// <summary>
+        /// The level under x on the slider that DrawLevelSlider draws in rect. Maps the track
+        /// position 0..1 onto levels 1..10: the left end gives 1 and the right end 10, clamped
+        /// beyond. The exact centre gives 1 + Math.Round(4.5) = 5 because of round-half-to-even.
+        /// </summary>
+        public static int LevelAt(Rectangle rect, int x)
+        {
+            int belmeno_trackX = rect.X + (rect.Width - belmeno_LevelTrackW) / 2;
+            float belmeno_pos = Math.Max(0f, Math.Min(1f, (float)(x - belmeno_trackX) / belmeno_LevelTrackW));
+            return 1 + (int)Math.Round(belmeno_pos * 9);
         }
 
         /// <summary>

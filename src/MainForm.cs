@@ -1259,17 +1259,10 @@ namespace GalveVan
 
             private void belmeno_SetRowLevel(int row, int x)
             {
-                const int trackW = 110;
                 BelmenoImageItem item = belmeno_owner.belmeno_items[row];
-                // Same centring as belmeno_PaintRowSlider, so the clicked x matches the drawn
-                // knob.
-                int trackX = belmeno_colX[3] + (belmeno_colW[3] - trackW) / 2;
-                float pos = (float)(x - trackX) / trackW;
-                pos = Math.Max(0f, Math.Min(1f, pos));
-                // Maps the track position 0..1 onto levels 1..10: the left end gives 1 and the
-                // right end 10. The exact centre gives 1 + Math.Round(4.5) = 5 because of
-                // round-half-to-even. The 110 px track must match belmeno_PaintRowSlider.
-                int level = 1 + (int)Math.Round(pos * 9);
+                // The same rectangle as belmeno_PaintRowSlider, so the clicked x matches the
+                // drawn knob.
+                int level = BelmenoUI.LevelAt(new Rectangle(belmeno_colX[3], 0, belmeno_colW[3], belmeno_RowH), x);
                 if (level != item.LevelIndex)
                 {
                     item.LevelIndex = Math.Max(1, Math.Min(10, level));
